@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Syretec.Meter.Extensions;
 using Syretec.Meter.Protocols;
 
 namespace Syretec.Meter;

@@ -28,9 +28,8 @@ public static class Utils
 
     public static DateTime TimeValToLocalTime(TimeVal dateTime)
     {
-        // tv_usec is divided by 100 rather than 1000. With integer division, 1500 µs becomes 15
-        // ms.
-        return UnixTimeToLocalTime(dateTime.tv_sec).AddMilliseconds((double)(dateTime.tv_usec / 100));
+        // tv_usec is in microseconds, so 1500 µs becomes 1.5 ms.
+        return UnixTimeToLocalTime(dateTime.tv_sec).AddMilliseconds(dateTime.tv_usec / 1000.0);
     }
 
     public static uint GetMonthPeriod(DateTime dateTime)
@@ -77,8 +76,7 @@ public static class Utils
     public static int GetOffsetDST(DateTime dt)
     {
         // The switch to summer time falls on the last Sunday of March, and the switch back on the
-        // last Sunday of October. Both dates are taken at midnight, because the hour from the
-        // input is dropped.
+        // last Sunday of October, at 02:00 and 03:00 respectively.
         var dtstBegin = GetLastSpecificDayOfWeekInMonth(new DateTime(dt.Year, 3, 1, 2, 0, 0), DayOfWeek.Sunday);
         var dtstEnd = GetLastSpecificDayOfWeekInMonth(new DateTime(dt.Year, 10, 1, 3, 0, 0), DayOfWeek.Sunday);
         return dt < dtstBegin || dt >= dtstEnd ? 0 : 1;
@@ -86,9 +84,9 @@ public static class Utils
 
     public static DateTime GetLastSpecificDayOfWeekInMonth(DateTime dt, DayOfWeek searchDay)
     {
-        // The search starts from the month's final day and walks backward, so the time of day from
-        // the input is lost.
-        var result = new DateTime(dt.Year, dt.Month, DateTime.DaysInMonth(dt.Year, dt.Month));
+        // The search starts from the month's final day and walks backward, keeping the time of day
+        // from the input.
+        var result = new DateTime(dt.Year, dt.Month, DateTime.DaysInMonth(dt.Year, dt.Month)).Add(dt.TimeOfDay);
         while (result.DayOfWeek != searchDay) result = result.AddDays(-1);
 
         return result;

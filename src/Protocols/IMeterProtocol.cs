@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Syretec.Meter.Extensions;
 
 namespace Syretec.Meter.Protocols
 {
@@ -47,7 +46,7 @@ namespace Syretec.Meter.Protocols
         //
         // Instant values
         //
-        (double total, double phase1, double phase2, double phase3) GetEnergy();
+        (double ActiveDirect, double ActiveOpposite, double ReactiveDirect, double ReactiveOpposite) GetEnergy();
         Dictionary<EnergySharedValueType, double> GetInstants();
         EnergySharedPassport GetPassport();
 
@@ -64,7 +63,7 @@ namespace Syretec.Meter.Protocols
         IEnumerable<List<EnergySharedProfileRecord>> GetEnergyProfileRecords(EnergyProfileType profile, DateTime startDateTime, DateTime endDateTime, CancellationToken token);
         IEnumerable<List<EnergySharedProfileRecord>> GetEnergyProfileRecords(EnergyProfileType profile, UInt16 startEntry, UInt16 endEntry, CancellationToken token);
 
-        (UInt32 records, UInt32 entries) GetEnergyProfileCountEntries(EnergyProfileType profile);
+        (UInt32 AllEntries, UInt32 BusyEntries) GetEnergyProfileCountEntries(EnergyProfileType profile);
 
         void InitializeProfile(EnergyProfileType profile, UInt32 periodSeconds);
         /// <summary>
@@ -88,13 +87,13 @@ namespace Syretec.Meter.Protocols
         /// different kinds of bounds.
         /// </summary>
         List<EnergySharedEventParams> GetEvents(EnergySharedJournalType journal, UInt16 startEntry, UInt16 endEntry);
-        (UInt32 records, UInt32 entries) GetEventsCountEntries(EnergySharedJournalType journal);
+        (UInt32 AllEntries, UInt32 BusyEntries) GetEventsCountEntries(EnergySharedJournalType journal);
 
         //
         // Schedule
         //
 
-        (DateTime startDateTime, EnergySharedScheduleParams scheduleParams) GetScheduleParams(TariffScheduleType schedule);
+        (DateTime startTime, EnergySharedScheduleParams scheduleParams) GetScheduleParams(TariffScheduleType schedule);
         void SetScheduleParams(DateTime startDateTime, EnergySharedScheduleParams scheduleParams);
 
         //

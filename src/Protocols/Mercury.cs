@@ -408,7 +408,7 @@ public class Mercury : IMeterProtocol, IDisposable
             throw new MeterProtocolException("Ошибка проброса порта", errorCode);
     }
 
-    public (double EnergyActImport, double EnergyActExport, double EnergyReactImport, double EnergyReactExport) GetEnergy()
+    public (double ActiveDirect, double ActiveOpposite, double ReactiveDirect, double ReactiveOpposite) GetEnergy()
     {
         var structSize = Marshal.SizeOf(typeof(EnergySharedValueParams));
         // Room for 50 entries. The loop trusts count from the library to stay within that.
@@ -549,7 +549,7 @@ public class Mercury : IMeterProtocol, IDisposable
         Marshal.FreeHGlobal(pointer);
     }
 
-    public (uint Capacity, uint Count) GetEnergyProfileCountEntries(EnergyProfileType profile)
+    public (uint AllEntries, uint BusyEntries) GetEnergyProfileCountEntries(EnergyProfileType profile)
     {
         string profileText;
         ReadProfileLastEntry method;
@@ -651,7 +651,7 @@ public class Mercury : IMeterProtocol, IDisposable
 
     public uint GetProfileRangeCount(EnergyProfileType profile, DateTime startDateTime, DateTime endDateTime)
     {
-        var max = GetEnergyProfileCountEntries(profile).Count;
+        var max = GetEnergyProfileCountEntries(profile).BusyEntries;
         var period = GetEnergyProfilePeriod(profile);
 
         uint count;
@@ -727,7 +727,7 @@ public class Mercury : IMeterProtocol, IDisposable
     {
         // The capacity is always 100 (GetEventsCountEntries), so at most 100 records come back per
         // call.
-        var maxRecordsCount = GetEventsCountEntries(journal).Count;
+        var maxRecordsCount = GetEventsCountEntries(journal).BusyEntries;
         var structSize = Marshal.SizeOf(typeof(EnergySharedEventParams));
         var pointer = Marshal.AllocHGlobal(structSize * (int) maxRecordsCount);
 
@@ -767,12 +767,12 @@ public class Mercury : IMeterProtocol, IDisposable
         throw new NotSupportedException();
     }
 
-    public (uint Capacity, uint Count) GetEventsCountEntries(EnergySharedJournalType journal)
+    public (uint AllEntries, uint BusyEntries) GetEventsCountEntries(EnergySharedJournalType journal)
     {
         return (100, 100);
     }
 
-    public (DateTime DateTimeRead, EnergySharedScheduleParams ScheduleParams) GetScheduleParams(TariffScheduleType schedule)
+    public (DateTime startTime, EnergySharedScheduleParams scheduleParams) GetScheduleParams(TariffScheduleType schedule)
     {
         EnergySharedScheduleParams scheduleParams = new();
         
@@ -841,7 +841,7 @@ public class Mercury : IMeterProtocol, IDisposable
                 if (errorCode != 0)
                     throw new MeterProtocolException("Не удалось прочитать значение времени контроля ограничителя небаланса токов", errorCode);
 
-                result.MinDurationAfterFall = result.MinDurationAfterRise = minDurationAfterFall;
+                result.MinDurationAfterFall = result.MinDurationAfterRise = timeout;
                 break;
             
             case LimiterType.MaxTemperature:
@@ -913,9 +913,9 @@ public class Mercury : IMeterProtocol, IDisposable
         }
 
         // Bit modeBit of each mask decides the flags, using the positions from GetModeBitIndex.
-        // The falling flag is set when the bit is 1, and the rising flag when it is 0.
+        // Each flag is set when its bit is 1, as SetLimiterParams writes it.
         result.EnabledOnFall = (limitersModeFalling & 1 << modeBit) != 0;
-        result.EnabledOnRise = (limitersModeRising & 1 << modeBit) == 0;
+        result.EnabledOnRise = (limitersModeRising & 1 << modeBit) != 0;
 
         return result;
     }
