@@ -903,6 +903,7 @@ API SpodesReadMaxPower(u32 index, max_power_t *records, u8 capacity, u8 *count)
 static u32 read_limiter(u32 index, int slot, limiter_t *params, i32 *is_read)
 {
     SPODES_METER;
+    if (slot < 0) return E_PARAM;
     *params = m->limiters[slot];
     *is_read = 1;
     return 0;
@@ -911,7 +912,7 @@ static u32 read_limiter(u32 index, int slot, limiter_t *params, i32 *is_read)
 static u32 write_limiter(u32 index, int slot, limiter_t *params)
 {
     SPODES_METER;
-    if (slot < 0 || slot > 10) return E_PARAM;
+    if (slot < 0) return E_PARAM;
     m->limiters[slot] = *params;
     log_event(m, J_CONFIGURATION, 0);
     return 0;
@@ -929,15 +930,17 @@ SPODES_LIMITER(ActivePower, 8)
 SPODES_LIMITER(MaxCurrent, 9)
 SPODES_LIMITER(MaxVoltage, 10)
 
+/* TariffRate One to Four (2-5) take slots 4-7. */
+static int energy_slot(i32 tariff) { return tariff >= 2 && tariff <= 5 ? 2 + tariff : -1; }
+
 API SpodesReadLimiterActiveEnergy(u32 index, i32 tariff, limiter_t *params, i32 *is_read)
 {
-    if (tariff < 2 || tariff > 5) return E_PARAM;
-    return read_limiter(index, 2 + tariff, params, is_read);
+    return read_limiter(index, energy_slot(tariff), params, is_read);
 }
 
-API SpodesWriteLimiterActiveEnergy(u32 index, i32 tariff, limiter_t *params) { return write_limiter(index, tariff < 2 ? -1 : 2 + tariff, params); }
+API SpodesWriteLimiterActiveEnergy(u32 index, i32 tariff, limiter_t *params) { return write_limiter(index, energy_slot(tariff), params); }
 
-API SpodesWriteLimiterActiveEnergy2(u32 index, i32 tariff, limiter_t *params) { return write_limiter(index, tariff < 2 ? -1 : 2 + tariff, params); }
+API SpodesWriteLimiterActiveEnergy2(u32 index, i32 tariff, limiter_t *params) { return write_limiter(index, energy_slot(tariff), params); }
 
 API SpodesWriteCurrentRatio(u32 index, u16 ratio) { SPODES_METER; m->current_ratio = ratio; log_event(m, J_CONFIGURATION, 0); return 0; }
 

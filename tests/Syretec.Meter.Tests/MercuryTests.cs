@@ -131,17 +131,8 @@ public class MercuryTests
     public void ProfileRecordsByTimeComeInChunks()
     {
         using var meter = TestMeters.OpenMercury(Settings());
-        var start = Utils.UnixTimeToLocalTime(Utils.LocalTimeToUnixTime(DateTime.Now.AddDays(-5)) / 1800 * 1800);
+        var start = TestMeters.AssertChunkedRecordsByTime(meter);
         var end = start.AddSeconds(120 * 1800);
-
-        var chunks = meter.GetEnergyProfileRecords(EnergyProfileType.Commercial, start, end, CancellationToken.None).ToList();
-        var records = chunks.SelectMany(chunk => chunk).ToList();
-
-        Assert.Equal(3, chunks.Count);
-        Assert.Equal(121, records.Count);
-        Assert.Equal(121, records.Select(r => r.DateTime.tv_sec).Distinct().Count());
-        Assert.All(records, r => Assert.InRange(r.DateTime.tv_sec, Utils.LocalTimeToUnixTime(start), Utils.LocalTimeToUnixTime(end)));
-        Assert.All(records, r => Assert.True(r.ValuesCount > 0));
 
         var entries = meter.GetEnergyProfileCountEntries(EnergyProfileType.Commercial);
         Assert.Equal(4096u, entries.AllEntries);

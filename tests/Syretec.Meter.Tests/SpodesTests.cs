@@ -139,13 +139,8 @@ public class SpodesTests
     public void ProfileRecordsByTimeAndByEntry()
     {
         using var meter = TestMeters.OpenSpodes(Settings());
-        var start = Utils.UnixTimeToLocalTime(Utils.LocalTimeToUnixTime(DateTime.Now.AddDays(-5)) / 1800 * 1800);
+        var start = TestMeters.AssertChunkedRecordsByTime(meter);
         var end = start.AddSeconds(120 * 1800);
-        var byTime = meter.GetEnergyProfileRecords(EnergyProfileType.Commercial, start, end, CancellationToken.None).ToList();
-        Assert.Equal(3, byTime.Count);
-        var records = byTime.SelectMany(chunk => chunk).ToList();
-        Assert.Equal(121, records.Count);
-        Assert.All(records, r => Assert.InRange(r.DateTime.tv_sec, Utils.LocalTimeToUnixTime(start), Utils.LocalTimeToUnixTime(end)));
 
         var byEntry = meter.GetEnergyProfileRecords(EnergyProfileType.Commercial, (ushort) 10, (ushort) 129, CancellationToken.None).ToList();
         Assert.Equal(3, byEntry.Count);

@@ -1,7 +1,8 @@
-using System.Collections.Generic;
+using System;
 using System.Linq;
 using System.Threading;
 using Syretec.Meter.Protocols;
+using Xunit;
 
 namespace Syretec.Meter.Tests;
 
@@ -26,6 +27,21 @@ internal static class TestMeters
         return (Spodes) MeterFactory.GetMeter(Port, settings, ProtocolType.Spodes);
     }
 
-    public static List<EnergySharedProfileRecord> Flatten(IEnumerable<List<EnergySharedProfileRecord>> chunks) =>
-        chunks.SelectMany(chunk => chunk).ToList();
+    /// <summary>
+    /// Reads 121 Commercial periods by time (three chunks of at most 50) and checks that each period
+    /// comes once, inside the range; returns the start of the range.
+    /// </summary>
+    public static DateTime AssertChunkedRecordsByTime(IMeterProtocol meter)
+    {
+        var start = Utils.UnixTimeToLocalTime(Utils.LocalTimeToUnixTime(DateTime.Now.AddDays(-5)) / 1800 * 1800);
+        var end = start.AddSeconds(120 * 1800);
+        var chunks = meter.GetEnergyProfileRecords(EnergyProfileType.Commercial, start, end, CancellationToken.None).ToList();
+        var times = chunks.SelectMany(chunk => chunk).Select(r => r.DateTime.tv_sec).ToList();
+
+        Assert.Equal(3, chunks.Count);
+        Assert.Equal(121, times.Distinct().Count());
+        Assert.Equal(121, times.Count);
+        Assert.All(times, t => Assert.InRange(t, Utils.LocalTimeToUnixTime(start), Utils.LocalTimeToUnixTime(end)));
+        return start;
+    }
 }
