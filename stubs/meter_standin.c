@@ -248,13 +248,19 @@ static double energy_now(meter_t *m)
     return m->energy_kwh + (m->load_on ? (double)(host_now() - m->energy_time) * POWER_KW / 3600.0 : 0.0);
 }
 
+/* The relay is on exactly while the control state is On (1). */
+static void set_control_state(meter_t *m, u8 state)
+{
+    m->energy_kwh = energy_now(m);
+    m->energy_time = host_now();
+    m->control_state = state;
+    m->load_on = state == 1;
+}
+
 static u32 set_load(meter_t *m, u32 load_on, u32 refusal)
 {
     if (m->breaker_mode == 0) return refusal;
-    m->energy_kwh = energy_now(m);
-    m->energy_time = host_now();
-    m->load_on = load_on ? 1 : 0;
-    m->control_state = (u8)m->load_on;
+    set_control_state(m, load_on ? 1 : 0);
     log_event(m, J_POWER_SUPPLY, 0);
     return 0;
 }
@@ -758,7 +764,8 @@ API SpodesReadBreakerParams(u32 index, u8 *state, u8 *mode) { SPODES_METER; *sta
 API SpodesWriteBreakerParams(u32 index, u8 state, u8 mode)
 {
     SPODES_METER;
-    m->control_state = state, m->breaker_mode = mode;
+    set_control_state(m, state);
+    m->breaker_mode = mode;
     log_event(m, J_CONFIGURATION, 0);
     return 0;
 }

@@ -91,11 +91,16 @@ public class SpodesTests
     {
         using var meter = TestMeters.OpenSpodes(Settings());
         Assert.Equal(1u, meter.GetRelayLoadState());
+        Assert.Equal(1, meter.GetBreakerState());
+        meter.SetBreakerState(4);
+        Assert.Equal(4, meter.GetBreakerState());
+        Assert.Equal(1u, meter.GetRelayLoadState());
+
         Assert.True(meter.SetRelayLoadState(0));
         Assert.Equal(0u, meter.GetRelayLoadState());
         Assert.Equal(0, meter.GetInstants()[EnergySharedValueType.PowerActiveImport]);
 
-        Assert.Equal(1, meter.GetBreakerState());
+        meter.GetBreakerState();
         meter.SetBreakerState(0);
         Assert.Equal(0, meter.GetBreakerState());
         Assert.False(meter.SetRelayLoadState(1));
