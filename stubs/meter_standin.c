@@ -89,7 +89,7 @@ typedef struct {
     u32 period[PROFILES], capacity[PROFILES];
     i64 profile_start[PROFILES];
     schedule_t mercury_schedule, active_calendar, passive_calendar;
-    timeval_t mercury_schedule_start, active_start, passive_start;
+    timeval_t active_start, passive_start;
     limiter_t limiters[11];
     u16 duration_voltage, duration_field, time_unbalance, temperature_limit, power_limit_period;
     u8 duration_current, duration_temperature, duration_energy, duration_cover, mode_rise, mode_fall;
@@ -628,7 +628,6 @@ API MercuryWriteTariffSchedule(u32 index, timeval_t *start, schedule_t *schedule
 {
     MERCURY_METER;
     m->mercury_schedule = *schedule;
-    m->mercury_schedule_start = *start;
     log_event(m, J_CONFIGURATION, 0);
     return 0;
 }
