@@ -240,6 +240,9 @@ internal static class NativeInterface
     public static extern uint SpodesWriteEnergyLoad2Period(UInt32 index, uint periodSec);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
+    public static extern uint SpodesWriteEnergyLoad1Period(UInt32 index, uint periodSec);
+
+    [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
     public static extern uint SpodesReadEnergyDayPeriod(UInt32 index, ref uint periodMSec);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]

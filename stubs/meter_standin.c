@@ -141,7 +141,7 @@ static meter_t *meter_of(u32 index)
     for (int k = 0; k < PROFILES; k++) {
         m->period[k] = periods[k];
         m->capacity[k] = capacities[k];
-        i64 start = meter_now(m) - 40 * 86400;
+        i64 start = meter_now(m) - 40 * (i64)(k == MONTH ? periods[k] : 86400); /* 40 days; 40 months for MONTH */
         m->profile_start[k] = start - start % periods[k];
     }
     for (int u = 0; u < 5; u++) m->uart_speed[u] = 5;
@@ -833,6 +833,8 @@ API SpodesReadEnergyLoad2Period(u32 index, u32 *seconds) { return spodes_period(
 API SpodesReadEnergyDayPeriod(u32 index, u32 *seconds) { return spodes_period(index, DAY, seconds); }
 
 API SpodesWriteEnergyLoadPeriod(u32 index, u32 seconds) { return spodes_write_period(index, LOAD, seconds); }
+
+API SpodesWriteEnergyLoad1Period(u32 index, u32 seconds) { return spodes_write_period(index, LOAD1, seconds); }
 
 API SpodesWriteEnergyLoad2Period(u32 index, u32 seconds) { return spodes_write_period(index, LOAD2, seconds); }
 

@@ -515,38 +515,42 @@ public class Mercury : IMeterProtocol, IDisposable
         var endUnixTime = Utils.LocalTimeToUnixTime(endDateTime);
         bool overflow = false;
         
-        do
+        try
         {
-            // Cancellation ends the enumeration between chunks. An already issued native read is
-            // not interrupted.
-            if (token.IsCancellationRequested) break;
-
-            var count = (uint) 0;
-            var values = new List<EnergySharedProfileRecord>((int) profilePointsCount);
-            
-            // One chunk covers 50 periods, matching the 50-record buffer allocated above. Example:
-            // a 1800 s period gives chunks of 90000 s. The chunk end is clamped to endUnixTime.
-            var nextChunk = (int) (chunkStartUnixTime + 50 * period);
-            var errorCode = method(_contextIndex, chunkStartUnixTime,
-                endUnixTime > nextChunk ? nextChunk : endUnixTime, 
-                pointer, 50, ref count, ref overflow);
-            if (errorCode != 0)
+            do
             {
-                Marshal.FreeHGlobal(pointer);
-                throw new MeterProtocolException($"Не удалось прочитать значения {profileText} с ПУ", errorCode);
+                // Cancellation ends the enumeration between chunks. An already issued native read is
+                // not interrupted.
+                if (token.IsCancellationRequested) break;
+
+                var count = (uint) 0;
+                var values = new List<EnergySharedProfileRecord>((int) profilePointsCount);
+                
+                // One chunk covers 50 periods, matching the 50-record buffer allocated above. Example:
+                // a 1800 s period gives chunks of 90000 s. The chunk end is clamped to endUnixTime.
+                var nextChunk = (int) (chunkStartUnixTime + 50 * period);
+                var errorCode = method(_contextIndex, chunkStartUnixTime,
+                    endUnixTime > nextChunk ? nextChunk : endUnixTime, 
+                    pointer, 50, ref count, ref overflow);
+                if (errorCode != 0)
+                {
+                    throw new MeterProtocolException($"Не удалось прочитать значения {profileText} с ПУ", errorCode);
+                }
+
+                for (var i = 0; i < count; i++)
+                    values.Add(Marshal.PtrToStructure<EnergySharedProfileRecord>(new IntPtr(pointer.ToInt64() + structSize * i)));
+                
+                // Advances by exactly the chunk width used for nextChunk, so consecutive requests
+                // share their boundary second.
+                chunkStartUnixTime += (int) period * 50;
+                yield return values;
             }
-
-            for (var i = 0; i < count; i++)
-                values.Add(Marshal.PtrToStructure<EnergySharedProfileRecord>(new IntPtr(pointer.ToInt64() + structSize * i)));
-            
-            // Advances by exactly the chunk width used for nextChunk, so consecutive requests
-            // share their boundary second.
-            chunkStartUnixTime += (int) period * 50;
-            yield return values;
+            while (chunkStartUnixTime <= endUnixTime);
         }
-        while (chunkStartUnixTime <= endUnixTime);
-
-        Marshal.FreeHGlobal(pointer);
+        finally
+        {
+            Marshal.FreeHGlobal(pointer);
+        }
     }
 
     public (uint AllEntries, uint BusyEntries) GetEnergyProfileCountEntries(EnergyProfileType profile)
@@ -671,8 +675,8 @@ public class Mercury : IMeterProtocol, IDisposable
             count = (uint) (Utils.LocalTimeToUnixTime(endDateTime) - unix + period) / period;
         }
 
-        // The result is never below the entry count reported for the profile.
-        return count < max ? max : count;
+        // The result is never above the entry count reported for the profile.
+        return count > max ? max : count;
     }
 
     public void ShiftDateTime(ushort seconds)

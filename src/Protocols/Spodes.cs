@@ -460,7 +460,7 @@ public class Spodes : IMeterProtocol, IDisposable
 		// For Month this is a fixed 2419200 s, which is 28 days, rather than a value read from the
 		// meter. Chunk boundaries for months therefore drift against calendar months.
 		uint period = GetEnergyProfilePeriod(profile);
-		// This value is only used as the list capacity for each chunk. It takes the larger of the
+		// This value is only used as the list capacity for each chunk. It takes the smaller of the
 		// computed point count and the number of busy entries on the meter.
 		uint profilePointsCount = GetProfileRangeCount(profile, startDateTime, endDateTime);
 		int structSize = Marshal.SizeOf(typeof(EnergySharedProfileRecord));
@@ -471,39 +471,43 @@ public class Spodes : IMeterProtocol, IDisposable
 		bool overflow = false;
 		// Because this is a do-while, at least one request goes out even when start is after end.
 		// The loop stops once the next chunk start passes endUnixTime, so end is inclusive.
-		do
+		try
 		{
-			// Cancellation only ends the loop, and the buffer is still freed after it. Because
-			// this is an iterator, that free runs only if enumeration reaches the end or the
-			// enumerator is disposed.
-			if (token.IsCancellationRequested)
+			do
 			{
-				break;
+				// Cancellation only ends the loop. The finally frees the buffer, also when the
+				// caller disposes the enumerator before the end.
+				if (token.IsCancellationRequested)
+				{
+					break;
+				}
+				uint pRecordsCount = 0u;
+				List<EnergySharedProfileRecord> records = new List<EnergySharedProfileRecord>((int)profilePointsCount);
+				// Each chunk covers 50 integration periods. With a 1800 s period the chunk spans 90000
+				// s, so a one-day range of 86400 s fits in a single request. The end is clamped to
+				// endUnixTime.
+				int chunkEndUnixTime = chunkStartUnixTime + (int)(period * 50);
+				// The same 50-record unmanaged buffer is reused for every chunk. The records are
+				// copied into a fresh list before yield, so the caller never sees the buffer
+				// overwritten.
+				uint result = method(_contextIndex, chunkStartUnixTime, (endUnixTime > chunkEndUnixTime) ? chunkEndUnixTime : endUnixTime, 50u, pointer, ref pRecordsCount, ref overflow);
+				if (result != 0)
+				{
+					throw new MeterProtocolException("Не удалось прочитать значения " + profileText + " с ПУ", result);
+				}
+				for (int i = 0; i < pRecordsCount; i++)
+				{
+					records.Add(Marshal.PtrToStructure<EnergySharedProfileRecord>(new IntPtr(pointer.ToInt64() + structSize * i)));
+				}
+				chunkStartUnixTime += (int)period * 50;
+				yield return records;
 			}
-			uint pRecordsCount = 0u;
-			List<EnergySharedProfileRecord> records = new List<EnergySharedProfileRecord>((int)profilePointsCount);
-			// Each chunk covers 50 integration periods. With a 1800 s period the chunk spans 90000
-			// s, so a one-day range of 86400 s fits in a single request. The end is clamped to
-			// endUnixTime.
-			int chunkEndUnixTime = chunkStartUnixTime + (int)(period * 50);
-			// The same 50-record unmanaged buffer is reused for every chunk. The records are
-			// copied into a fresh list before yield, so the caller never sees the buffer
-			// overwritten.
-			uint result = method(_contextIndex, chunkStartUnixTime, (endUnixTime > chunkEndUnixTime) ? chunkEndUnixTime : endUnixTime, 50u, pointer, ref pRecordsCount, ref overflow);
-			if (result != 0)
-			{
-				Marshal.FreeHGlobal(pointer);
-				throw new MeterProtocolException("Не удалось прочитать значения " + profileText + " с ПУ", result);
-			}
-			for (int i = 0; i < pRecordsCount; i++)
-			{
-				records.Add(Marshal.PtrToStructure<EnergySharedProfileRecord>(new IntPtr(pointer.ToInt64() + structSize * i)));
-			}
-			chunkStartUnixTime += (int)period * 50;
-			yield return records;
+			while (chunkStartUnixTime <= endUnixTime);
 		}
-		while (chunkStartUnixTime <= endUnixTime);
-		Marshal.FreeHGlobal(pointer);
+		finally
+		{
+			Marshal.FreeHGlobal(pointer);
+		}
 	}
 
 	public (uint AllEntries, uint BusyEntries) GetEnergyProfileCountEntries(EnergyProfileType profile)
@@ -585,35 +589,38 @@ public class Spodes : IMeterProtocol, IDisposable
 		uint profilePointsCount = (uint)endEntry - (uint)startEntry + 1u;
 		int structSize = Marshal.SizeOf(typeof(EnergySharedProfileRecord));
 		IntPtr pointer = Marshal.AllocHGlobal(structSize * 50);
-		ushort currentEntry = startEntry;
+		int currentEntry = startEntry;
 		bool overflow = false;
-		while (currentEntry <= endEntry)
+		try
 		{
-			if (token.IsCancellationRequested)
+			while (currentEntry <= endEntry)
 			{
-				break;
+				if (token.IsCancellationRequested)
+				{
+					break;
+				}
+				uint pRecordsCount = 0u;
+				List<EnergySharedProfileRecord> records = new List<EnergySharedProfileRecord>((int)profilePointsCount);
+				// The chunk end is the start plus 49, inclusive, which gives 50 entries. The entries
+				// are counted in int, so near 65535 neither the chunk end nor the next start wraps.
+				int chunkEndEntry = currentEntry + 50 - 1;
+				uint result = method(_contextIndex, (ushort)currentEntry, (ushort)((endEntry > chunkEndEntry) ? chunkEndEntry : endEntry), 50u, pointer, ref pRecordsCount, ref overflow);
+				if (result != 0)
+				{
+					throw new MeterProtocolException("Не удалось прочитать значения " + profileText + " с ПУ", result);
+				}
+				for (int i = 0; i < pRecordsCount; i++)
+				{
+					records.Add(Marshal.PtrToStructure<EnergySharedProfileRecord>(new IntPtr(pointer.ToInt64() + structSize * i)));
+				}
+				currentEntry += 50;
+				yield return records;
 			}
-			uint pRecordsCount = 0u;
-			List<EnergySharedProfileRecord> records = new List<EnergySharedProfileRecord>((int)profilePointsCount);
-			// The chunk end is the start plus 49, inclusive, which gives 50 entries. Near 65535
-			// the ushort addition wraps, so later entry arithmetic wraps as well.
-			ushort chunkEndEntry = (ushort)(currentEntry + 50 - 1);
-			uint result = method(_contextIndex, currentEntry, (endEntry > chunkEndEntry) ? chunkEndEntry : endEntry, 50u, pointer, ref pRecordsCount, ref overflow);
-			if (result != 0)
-			{
-				Marshal.FreeHGlobal(pointer);
-				throw new MeterProtocolException("Не удалось прочитать значения " + profileText + " с ПУ", result);
-			}
-			for (int i = 0; i < pRecordsCount; i++)
-			{
-				records.Add(Marshal.PtrToStructure<EnergySharedProfileRecord>(new IntPtr(pointer.ToInt64() + structSize * i)));
-			}
-			// When currentEntry is above 65485, adding 50 wraps the ushort below endEntry, and the
-			// loop condition can then hold again.
-			currentEntry += 50;
-			yield return records;
 		}
-		Marshal.FreeHGlobal(pointer);
+		finally
+		{
+			Marshal.FreeHGlobal(pointer);
+		}
 	}
 
 	public uint GetEnergyProfilePeriod(EnergyProfileType profile)
@@ -669,9 +676,15 @@ public class Spodes : IMeterProtocol, IDisposable
 			break;
 		case EnergyProfileType.Additional:
 			profileText = "дополнительного профиля";
-			// Writing the Additional period always uses the Load2 call, unlike reads and
-			// initialisation, which choose Load1 or Load2 by IsArtery.
-			method = NativeInterface.SpodesWriteEnergyLoad2Period;
+			// Load1 or Load2 by IsArtery, as reads and initialisation choose.
+			if (IsArtery)
+			{
+				method = NativeInterface.SpodesWriteEnergyLoad1Period;
+			}
+			else
+			{
+				method = NativeInterface.SpodesWriteEnergyLoad2Period;
+			}
 			break;
 		case EnergyProfileType.Day:
 			// Day and Month periods are fixed. Any attempt to set them throws before a native call
@@ -800,9 +813,9 @@ public class Spodes : IMeterProtocol, IDisposable
 			// zero.
 			pointsCount = (uint)(Utils.LocalTimeToUnixTime(endDateTime) - startUnixTime + energyProfilePeriod) / energyProfilePeriod;
 		}
-		// The larger of the computed and busy counts is returned, so it serves as an upper bound
-		// for capacity, not as an exact record count.
-		if (pointsCount >= busyEntries)
+		// The smaller of the computed and busy counts is returned: a range holds no more records
+		// than the meter has stored.
+		if (pointsCount <= busyEntries)
 		{
 			return pointsCount;
 		}
@@ -1318,13 +1331,14 @@ public class Spodes : IMeterProtocol, IDisposable
 
 	public void UpdateSoft(byte[] image, ImageTransferProgress progress)
 	{
-		// An empty image throws IndexOutOfRangeException on image[0]. The unmanaged copy is never
-		// freed here, including after a successful update.
+		// An empty image throws IndexOutOfRangeException on image[0]. The unmanaged copy is freed
+		// once the driver returns, whether or not the update succeeded.
 		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(image[0]) * image.Length);
 		Marshal.Copy(image, 0, pointer, image.Length);
 		// The progress delegate is handed to native code. The caller must keep it alive for the
 		// whole upload.
 		uint result = NativeInterface.SpodesUpdateSoft(_contextIndex, pointer, (uint)image.Length, progress);
+		Marshal.FreeHGlobal(pointer);
 		if (result != 0)
 		{
 			throw new MeterProtocolException("Не удалось обновить ПО на ПУ", result);

@@ -137,7 +137,7 @@ public class MercuryTests
         var entries = meter.GetEnergyProfileCountEntries(EnergyProfileType.Commercial);
         Assert.Equal(4096u, entries.AllEntries);
         Assert.InRange(entries.BusyEntries, 1u, 4096u);
-        Assert.Equal(Math.Max(121u, entries.BusyEntries), meter.GetProfileRangeCount(EnergyProfileType.Commercial, start, end));
+        Assert.Equal(Math.Min(121u, entries.BusyEntries), meter.GetProfileRangeCount(EnergyProfileType.Commercial, start, end));
     }
 
     [Fact]

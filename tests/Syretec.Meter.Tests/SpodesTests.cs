@@ -152,6 +152,7 @@ public class SpodesTests
         var times = byEntry.SelectMany(chunk => chunk).Select(r => r.DateTime.tv_sec).ToList();
         Assert.Equal(120, times.Count);
         Assert.All(times.Zip(times.Skip(1)), pair => Assert.Equal(1800, pair.Second - pair.First));
+        Assert.Single(meter.GetEnergyProfileRecords(EnergyProfileType.Commercial, (ushort) 65500, ushort.MaxValue, CancellationToken.None).Take(2));
 
         using var cancel = new CancellationTokenSource();
         cancel.Cancel();
@@ -163,18 +164,18 @@ public class SpodesTests
     {
         using var meter = TestMeters.OpenSpodes(Settings());
         var start = DateTime.Now.AddHours(-2);
+        Assert.Equal(5u, meter.GetProfileRangeCount(EnergyProfileType.Commercial, start, start.AddSeconds(4 * 1800)));
+        Assert.Equal(3u, meter.GetProfileRangeCount(EnergyProfileType.Month, new DateTime(2025, 1, 15), new DateTime(2025, 3, 15)));
         foreach (var profile in Enum.GetValues<EnergyProfileType>())
         {
             var entries = meter.GetEnergyProfileCountEntries(profile);
             Assert.True(entries.BusyEntries > 0, profile.ToString());
             Assert.True(entries.AllEntries >= entries.BusyEntries);
-            Assert.True(meter.GetProfileRangeCount(profile, start, DateTime.Now) >= entries.BusyEntries);
 
             meter.InitializeProfile(profile, 0);
             Assert.Equal(0u, meter.GetEnergyProfileCountEntries(profile).BusyEntries);
+            Assert.Equal(0u, meter.GetProfileRangeCount(profile, start, DateTime.Now));
         }
-        Assert.Equal(5u, meter.GetProfileRangeCount(EnergyProfileType.Commercial, start, start.AddSeconds(4 * 1800)));
-        Assert.Equal(3u, meter.GetProfileRangeCount(EnergyProfileType.Month, new DateTime(2025, 1, 15), new DateTime(2025, 3, 15)));
     }
 
     [Fact]
