@@ -160,8 +160,8 @@ public class Spodes : IMeterProtocol, IDisposable
 		byte connectedMeterAddress = 0;
 		int bytes = 0;
 		// The driver fills 16 bytes, of which only the first 8 are used as the serial number.
-		byte[] buffer = new byte[16];
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[0]) * buffer.Length);
+		byte[] buffer = new byte[SERIAL_SIZE];
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(buffer[0]) * buffer.Length);
 		uint result = NativeInterface.DetectMeter(_contextIndex, ref bytes, ref connectedMeterAddress, pointer);
 		if (result != 0)
 		{
@@ -185,8 +185,8 @@ public class Spodes : IMeterProtocol, IDisposable
 
 	public string GetSerial()
 	{
-		byte[] buffer = new byte[16];
-		int bufferSize = Marshal.SizeOf<byte>(buffer[0]) * buffer.Length;
+		byte[] buffer = new byte[SERIAL_SIZE];
+		int bufferSize = Marshal.SizeOf(buffer[0]) * buffer.Length;
 		IntPtr pointer = Marshal.AllocHGlobal(bufferSize);
 		uint result = NativeInterface.SpodesReadSerialNumber(_contextIndex, pointer, bufferSize);
 		if (result != 0)
@@ -201,17 +201,17 @@ public class Spodes : IMeterProtocol, IDisposable
 		Marshal.FreeHGlobal(pointer);
 		string serial = new string(Encoding.ASCII.GetChars(buffer));
 		// The buffer is fixed at 16 bytes, so the trailing zero padding is removed here.
-		serial = serial.TrimEnd(new char[1]);
+		serial = serial.TrimEnd('\0');
 		return _serialNumber = serial;
 	}
 
 	public string GetVersion()
 	{
-		byte[] idBuffer = new byte[16];
-		int idSize = Marshal.SizeOf<byte>(idBuffer[0]) * idBuffer.Length;
+		byte[] idBuffer = new byte[ID_SIZE];
+		int idSize = Marshal.SizeOf(idBuffer[0]) * idBuffer.Length;
 		IntPtr idPointer = Marshal.AllocHGlobal(idSize);
-		byte[] versionBuffer = new byte[16];
-		int versionSize = Marshal.SizeOf<byte>(versionBuffer[0]) * versionBuffer.Length;
+		byte[] versionBuffer = new byte[VERSION_SIZE];
+		int versionSize = Marshal.SizeOf(versionBuffer[0]) * versionBuffer.Length;
 		IntPtr versionPointer = Marshal.AllocHGlobal(versionSize);
 		uint result = NativeInterface.SpodesReadVersion(_contextIndex, idPointer, idSize, versionPointer, versionSize);
 		if (result != 0)
@@ -231,9 +231,9 @@ public class Spodes : IMeterProtocol, IDisposable
 		Marshal.FreeHGlobal(idPointer);
 		Marshal.FreeHGlobal(versionPointer);
 		string id = new string(Encoding.ASCII.GetChars(idBuffer));
-		id = id.TrimEnd(new char[1]);
+		id = id.TrimEnd('\0');
 		string version = new string(Encoding.ASCII.GetChars(versionBuffer));
-		version = version.TrimEnd(new char[1]);
+		version = version.TrimEnd('\0');
 		// The cached version is id + "_" + version. The "_05", "_06" and ".70" checks elsewhere
 		// match against this combined string.
 		return _softwareVersion = id + "_" + version;
@@ -312,7 +312,7 @@ public class Spodes : IMeterProtocol, IDisposable
 		uint result = NativeInterface.SpodesWriteLoadState(_contextIndex, loadOn);
 		// Result 0x80000000 reports that the meter refused the relay change. It is returned as
 		// false rather than thrown, and any other nonzero result still throws.
-		if (result == 2147483648u)
+		if (result == 0x80000000u)
 		{
 			return false;
 		}
@@ -349,7 +349,7 @@ public class Spodes : IMeterProtocol, IDisposable
 	public string GetDeviceCode()
 	{
 		byte[] buffer = new byte[60];
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[0]) * buffer.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(buffer[0]) * buffer.Length);
 		uint result = NativeInterface.SpodesReadMeterType(_contextIndex, pointer, (uint)buffer.Length);
 		if (result != 0)
 		{
@@ -361,7 +361,7 @@ public class Spodes : IMeterProtocol, IDisposable
 			buffer[i] = Marshal.ReadByte(pointer, i);
 		}
 		Marshal.FreeHGlobal(pointer);
-		return new string(Encoding.UTF8.GetChars(buffer)).TrimEnd(new char[1]);
+		return new string(Encoding.UTF8.GetChars(buffer)).TrimEnd('\0');
 	}
 
 	public void SetTransparentMode(byte destinationUart, byte inactiveTimeout = 30, ushort durationTime = 60)
@@ -1295,7 +1295,7 @@ public class Spodes : IMeterProtocol, IDisposable
 	{
 		uint dataSize = 12u;
 		byte[] buffer = new byte[dataSize];
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[0]) * buffer.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(buffer[0]) * buffer.Length);
 		uint result = NativeInterface.SpodesReadMercuryProductionInfo(_contextIndex, pointer, dataSize);
 		if (result != 0)
 		{
@@ -1319,7 +1319,7 @@ public class Spodes : IMeterProtocol, IDisposable
 		{
 			throw new MeterProtocolException("Неверный размер массива данных варианта исполнения");
 		}
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(info[0]) * info.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(info[0]) * info.Length);
 		Marshal.Copy(info, 0, pointer, info.Length);
 		uint result = NativeInterface.SpodesWriteMercuryProductionInfo(_contextIndex, pointer, dataSize);
 		Marshal.FreeHGlobal(pointer);
@@ -1333,7 +1333,7 @@ public class Spodes : IMeterProtocol, IDisposable
 	{
 		// An empty image throws IndexOutOfRangeException on image[0]. The unmanaged copy is freed
 		// once the driver returns, whether or not the update succeeded.
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(image[0]) * image.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(image[0]) * image.Length);
 		Marshal.Copy(image, 0, pointer, image.Length);
 		// The progress delegate is handed to native code. The caller must keep it alive for the
 		// whole upload.
@@ -1349,7 +1349,7 @@ public class Spodes : IMeterProtocol, IDisposable
 	{
 		uint bufferSize = 20u;
 		byte[] buffer = new byte[bufferSize];
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[0]) * buffer.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(buffer[0]) * buffer.Length);
 		uint result = NativeInterface.SpodesReadRealCommunicationSoftwareVersion(_contextIndex, pointer, bufferSize);
 		if (result != 0)
 		{
@@ -1361,14 +1361,14 @@ public class Spodes : IMeterProtocol, IDisposable
 			buffer[i] = Marshal.ReadByte(pointer, i);
 		}
 		Marshal.FreeHGlobal(pointer);
-		return Encoding.UTF8.GetString(buffer).TrimEnd(new char[1]);
+		return Encoding.UTF8.GetString(buffer).TrimEnd('\0');
 	}
 
 	public string GetMeterCode()
 	{
 		uint bufferSize = 64u;
 		byte[] buffer = new byte[bufferSize];
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(buffer[0]) * buffer.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(buffer[0]) * buffer.Length);
 		uint result = NativeInterface.SpodesReadMeterCode(_contextIndex, pointer, bufferSize);
 		if (result != 0)
 		{
@@ -1380,7 +1380,7 @@ public class Spodes : IMeterProtocol, IDisposable
 			buffer[i] = Marshal.ReadByte(pointer, i);
 		}
 		Marshal.FreeHGlobal(pointer);
-		return Encoding.UTF8.GetString(buffer).TrimEnd(new char[1]);
+		return Encoding.UTF8.GetString(buffer).TrimEnd('\0');
 	}
 
 	public void ActivatePassiveCalendar()
@@ -1397,7 +1397,7 @@ public class Spodes : IMeterProtocol, IDisposable
 		// An empty password throws IndexOutOfRangeException on bytes[0] before the driver is
 		// called.
 		byte[] bytes = Encoding.UTF8.GetBytes(password);
-		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf<byte>(bytes[0]) * bytes.Length);
+		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(bytes[0]) * bytes.Length);
 		Marshal.Copy(bytes, 0, pointer, bytes.Length);
 		uint result = NativeInterface.SpodesChangePassword(_contextIndex, clientType, pointer, (uint)bytes.Length);
 		Marshal.FreeHGlobal(pointer);
