@@ -158,11 +158,11 @@ public class Spodes : IMeterProtocol, IDisposable
 	public void DetectMeter()
 	{
 		byte connectedMeterAddress = 0;
-		int bytes = 0;
+		int found = 0;
 		// The driver fills 16 bytes, of which only the first 8 are used as the serial number.
 		byte[] buffer = new byte[SERIAL_SIZE];
 		IntPtr pointer = Marshal.AllocHGlobal(Marshal.SizeOf(buffer[0]) * buffer.Length);
-		uint result = NativeInterface.DetectMeter(_contextIndex, ref bytes, ref connectedMeterAddress, pointer);
+		uint result = NativeInterface.DetectMeter(_contextIndex, ref found, ref connectedMeterAddress, pointer);
 		if (result != 0)
 		{
 			Marshal.FreeHGlobal(pointer);
@@ -515,7 +515,7 @@ public class Spodes : IMeterProtocol, IDisposable
 		uint allEntries = 0u;
 		uint busyEntries = 0u;
 		string profileText;
-		ReadProfileEntries method;
+		ReadProfileCountEntries method;
 		switch (profile)
 		{
 		case EnergyProfileType.Commercial:
@@ -555,7 +555,7 @@ public class Spodes : IMeterProtocol, IDisposable
 	public IEnumerable<List<EnergySharedProfileRecord>> GetEnergyProfileRecords(EnergyProfileType profile, ushort startEntry, ushort endEntry, CancellationToken token)
 	{
 		string profileText;
-		ReadProfileEntry method;
+		ReadProfileEntries method;
 		switch (profile)
 		{
 		case EnergyProfileType.Commercial:
@@ -963,19 +963,18 @@ public class Spodes : IMeterProtocol, IDisposable
 
 	public List<MaxPower> GetMaxPower()
 	{
-		byte bytesCount = 0;
+		byte maxPowerCount = 0;
 		int structSize = Marshal.SizeOf(typeof(MaxPower));
-		// The driver writes at most 20 records. bytesCount is used as a record count when copying,
-		// not as a byte count.
+		// The driver writes at most 20 records and gives their count in maxPowerCount.
 		IntPtr pointer = Marshal.AllocHGlobal(structSize * 20);
 		List<MaxPower> maxPowers = new List<MaxPower>(20);
-		uint result = NativeInterface.SpodesReadMaxPower(_contextIndex, pointer, 20, ref bytesCount);
+		uint result = NativeInterface.SpodesReadMaxPower(_contextIndex, pointer, 20, ref maxPowerCount);
 		if (result != 0)
 		{
 			Marshal.FreeHGlobal(pointer);
 			throw new MeterProtocolException("Не удалось прочитать значения максимумов мощности с ПУ", result);
 		}
-		for (int i = 0; i < bytesCount; i++)
+		for (int i = 0; i < maxPowerCount; i++)
 		{
 			maxPowers.Add(Marshal.PtrToStructure<MaxPower>(new IntPtr(pointer.ToInt64() + structSize * i)));
 		}
@@ -1008,54 +1007,54 @@ public class Spodes : IMeterProtocol, IDisposable
 	private SpodesLimiterParams ReadLimiterParams(LimiterType limiter)
 	{
 		SpodesLimiterParams spodesLimiterParams = default(SpodesLimiterParams);
-		bool hardSet = false;
+		bool isRead = false;
 		string limiterText;
 		uint result;
 		switch (limiter)
 		{
 		case LimiterType.ElectromagneticFields:
 			limiterText = "электромагнитного поля";
-			result = NativeInterface.SpodesReadLimiterElectromagneticFields(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterElectromagneticFields(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.UnbalanceCurrent:
 			limiterText = "небаланса токов";
-			result = NativeInterface.SpodesReadLimiterUnbalanceCurrent(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterUnbalanceCurrent(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.MaxTemperature:
 			limiterText = "максимальной температуры";
-			result = NativeInterface.SpodesReadLimiterMaxTemperature(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterMaxTemperature(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.OpenCover:
 			limiterText = "вскрытия клеммной и приборной крышек";
-			result = NativeInterface.SpodesReadLimiterOpenCover(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterOpenCover(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.ActiveEnergyT1:
 			limiterText = "лимита энергии А+, Т1";
-			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.One, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.One, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.ActiveEnergyT2:
 			limiterText = "лимита энергии А+, Т2";
-			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.Two, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.Two, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.ActiveEnergyT3:
 			limiterText = "лимита энергии А+, Т3";
-			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.Three, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.Three, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.ActiveEnergyT4:
 			limiterText = "лимита энергии А+, Т4";
-			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.Four, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterActiveEnergy(_contextIndex, TariffRate.Four, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.ActivePower:
 			limiterText = "мощности";
-			result = NativeInterface.SpodesReadLimiterActivePower(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterActivePower(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.MaxCurrent:
 			limiterText = "максимального тока";
-			result = NativeInterface.SpodesReadLimiterMaxCurrent(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterMaxCurrent(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		case LimiterType.MaxVoltage:
 			limiterText = "максимального напряжения";
-			result = NativeInterface.SpodesReadLimiterMaxVoltage(_contextIndex, ref spodesLimiterParams, ref hardSet);
+			result = NativeInterface.SpodesReadLimiterMaxVoltage(_contextIndex, ref spodesLimiterParams, ref isRead);
 			break;
 		default:
 			throw new MeterProtocolException("Неизвестный тип ограничителя");
@@ -1471,9 +1470,9 @@ public class Spodes : IMeterProtocol, IDisposable
 	/// </summary>
 	private delegate uint ReadProfileDateTime(uint index, int startTime, int endTime, uint profilePointsCount, IntPtr pRecords, ref uint pRecordsCount, ref bool pOverflow);
 
-	private delegate uint ReadProfileEntries(uint index, ref uint allEntries, ref uint busyEntries);
+	private delegate uint ReadProfileCountEntries(uint index, ref uint allEntries, ref uint busyEntries);
 
-	private delegate uint ReadProfileEntry(uint index, ushort startEntry, ushort endEntry, uint profilePointsCount, IntPtr pRecords, ref uint pRecordsCount, ref bool pOverflow);
+	private delegate uint ReadProfileEntries(uint index, ushort startEntry, ushort endEntry, uint profilePointsCount, IntPtr pRecords, ref uint pRecordsCount, ref bool pOverflow);
 
 	private delegate uint ReadProfilePeriod(uint index, ref uint seconds);
 
