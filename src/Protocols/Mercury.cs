@@ -240,24 +240,24 @@ public class Mercury : IMeterProtocol, IDisposable
     {
         byte[] value = new byte[SERIAL_SIZE];
 
-        var integers = Marshal.AllocHGlobal(Marshal.SizeOf(value[0]) * value.Length);
-        var outIntegers = Marshal.AllocHGlobal(SERIAL_SIZE);
+        var serialPointer = Marshal.AllocHGlobal(Marshal.SizeOf(value[0]) * value.Length);
+        var dateTimePointer = Marshal.AllocHGlobal(DATETIME_SIZE);
 
         // Both unmanaged buffers are freed on the error path and on the success path.
-        var errorCode = NativeInterface.MercuryReadSerial(_contextIndex, integers, value.Length, outIntegers);
+        var errorCode = NativeInterface.MercuryReadSerial(_contextIndex, serialPointer, value.Length, dateTimePointer);
 
         if (errorCode != 0)
         {
-            Marshal.FreeHGlobal(integers);
-            Marshal.FreeHGlobal(outIntegers);
+            Marshal.FreeHGlobal(serialPointer);
+            Marshal.FreeHGlobal(dateTimePointer);
             throw new MeterProtocolException("Ошибка чтения серийного номера устройства", errorCode);
         }
 
         for (var i = 0; i < value.Length; i++)
-            value[i] = Marshal.ReadByte(integers, i);
+            value[i] = Marshal.ReadByte(serialPointer, i);
 
-        Marshal.FreeHGlobal(integers);
-        Marshal.FreeHGlobal(outIntegers);
+        Marshal.FreeHGlobal(serialPointer);
+        Marshal.FreeHGlobal(dateTimePointer);
         
         // The meter fills a fixed 16-byte buffer. Trailing NULs are trimmed, so a shorter serial
         // does not carry padding.
@@ -384,19 +384,19 @@ public class Mercury : IMeterProtocol, IDisposable
     {
         byte[] value = new byte[60];
 
-        var integers = Marshal.AllocHGlobal(Marshal.SizeOf(value[0]) * value.Length);
+        var pointer = Marshal.AllocHGlobal(Marshal.SizeOf(value[0]) * value.Length);
 
-        var errorCode = NativeInterface.MercuryReadDeviceCode(_contextIndex, integers, (uint) value.Length);
+        var errorCode = NativeInterface.MercuryReadDeviceCode(_contextIndex, pointer, (uint) value.Length);
         if (errorCode != 0)
         {
-            Marshal.FreeHGlobal(integers);
+            Marshal.FreeHGlobal(pointer);
             throw new MeterProtocolException("Ошибка чтения кода устройства", errorCode);
         }
 
         for (var i = 0; i < value.Length; i++)
-            value[i] = Marshal.ReadByte(integers, i);
+            value[i] = Marshal.ReadByte(pointer, i);
 
-        Marshal.FreeHGlobal(integers);
+        Marshal.FreeHGlobal(pointer);
         
         return new string(Encoding.UTF8.GetChars(value)).TrimEnd('\0');
     }
@@ -810,15 +810,15 @@ public class Mercury : IMeterProtocol, IDisposable
     {
         LimiterParams result = new();
 
-        ushort minDurationAfterRise = 0, minDurationAfterFall = 0, timeout = 0;
-        byte physLink = 0, minDurationTemperature = 0, minDurationOfEnergy = 0, minDurationForCover = 0;
+        ushort minDurationVoltage = 0, minDurationElectromagnetic = 0, timeout = 0;
+        byte minDurationCurrent = 0, minDurationTemperature = 0, minDurationOfEnergy = 0, minDurationForCover = 0;
         byte limitersModeFalling = 0, limitersModeRising = 0;
         
         var modeBit = GetModeBitIndex(limiter);
 
         var errorCode = NativeInterface.MercuryReadDurationLimiters(_contextIndex,
-            ref minDurationAfterRise, ref minDurationAfterFall,
-            ref physLink, ref minDurationTemperature, ref minDurationOfEnergy, ref minDurationForCover);
+            ref minDurationVoltage, ref minDurationElectromagnetic,
+            ref minDurationCurrent, ref minDurationTemperature, ref minDurationOfEnergy, ref minDurationForCover);
         if (errorCode != 0)
             throw new MeterProtocolException("Не удалось прочитать значения времени контроля ограничителей", errorCode);
         
@@ -832,7 +832,7 @@ public class Mercury : IMeterProtocol, IDisposable
                 // Fixed threshold. The meter is not asked for a value here, and only its duration
                 // is read.
                 result.Threshold = 150;
-                result.MinDurationAfterFall = result.MinDurationAfterRise = minDurationAfterFall;
+                result.MinDurationAfterFall = result.MinDurationAfterRise = minDurationElectromagnetic;
                 break;
             
             case LimiterType.UnbalanceCurrent:
@@ -900,7 +900,7 @@ public class Mercury : IMeterProtocol, IDisposable
 
                 // 105 % of the rated maximum for the variant. Example: variant 2 (60 A) gives 63.
                 result.Threshold = 1.05 * GetMaxCurrent();
-                result.MinDurationAfterFall = result.MinDurationAfterRise = physLink;
+                result.MinDurationAfterFall = result.MinDurationAfterRise = minDurationCurrent;
                 break;
             
             case LimiterType.MaxVoltage:
@@ -909,7 +909,7 @@ public class Mercury : IMeterProtocol, IDisposable
                 // 120 % of the passport's nominal voltage. Example: 230 gives 276. First() throws
                 // if the passport lacks that parameter.
                 result.Threshold = 1.2 * voltageNominal;
-                result.MinDurationAfterFall = result.MinDurationAfterRise = minDurationAfterRise;
+                result.MinDurationAfterFall = result.MinDurationAfterRise = minDurationVoltage;
                 break;
             
             default:
@@ -926,12 +926,12 @@ public class Mercury : IMeterProtocol, IDisposable
 
     public bool IsThreePhased()
     {
-        var threePhase = false;
-        var errorCode = NativeInterface.MercuryReadPhaseNumber(_contextIndex, ref threePhase);
+        var singlePhase = false;
+        var errorCode = NativeInterface.MercuryReadPhaseNumber(_contextIndex, ref singlePhase);
         if (errorCode != 0)
             throw new MeterProtocolException("Не удалось прочитать количество фаз ПУ", errorCode);
 
-        return !threePhase;
+        return !singlePhase;
     }
 
     private double GetMaxCurrent()
@@ -975,8 +975,8 @@ public class Mercury : IMeterProtocol, IDisposable
 
     public void SetLimiterParams(LimiterType limiter, LimiterParams limiterParams)
     {
-        ushort minDurationAfterRise = 0, minDurationAfterFall = 0;
-        byte physLink = 0, minDurationTemperature = 0, minDurationOfEnergy = 0, minDurationForCover = 0;
+        ushort minDurationVoltage = 0, minDurationElectromagnetic = 0;
+        byte minDurationCurrent = 0, minDurationTemperature = 0, minDurationOfEnergy = 0, minDurationForCover = 0;
         byte limitersModeFalling = 0, limitersModeRising = 0;
         
         var modeBit = GetModeBitIndex(limiter);
@@ -984,8 +984,8 @@ public class Mercury : IMeterProtocol, IDisposable
         // MercuryWriteDurationLimiters takes every duration field in one call. Reading them first
         // lets each case below replace only its own field and pass the others back unchanged.
         var errorCode = NativeInterface.MercuryReadDurationLimiters(_contextIndex,
-            ref minDurationAfterRise, ref minDurationAfterFall,
-            ref physLink, ref minDurationTemperature, ref minDurationOfEnergy, ref minDurationForCover);
+            ref minDurationVoltage, ref minDurationElectromagnetic,
+            ref minDurationCurrent, ref minDurationTemperature, ref minDurationOfEnergy, ref minDurationForCover);
         if (errorCode != 0)
             throw new MeterProtocolException("Не удалось прочитать значения времени контроля ограничителей", errorCode);
         
@@ -999,8 +999,8 @@ public class Mercury : IMeterProtocol, IDisposable
         {
             case LimiterType.ElectromagneticFields:
                 errorCode = NativeInterface.MercuryWriteDurationLimiters(_contextIndex, 
-                    minDurationAfterRise, (ushort) limiterParams.MinDurationAfterFall,
-                    physLink, minDurationTemperature, minDurationForCover);
+                    minDurationVoltage, (ushort) limiterParams.MinDurationAfterFall,
+                    minDurationCurrent, minDurationTemperature, minDurationForCover);
                 if (errorCode != 0)
                     throw new MeterProtocolException("Не удалось записать значения времени контроля ограничителей", errorCode);
                 break;
@@ -1021,16 +1021,16 @@ public class Mercury : IMeterProtocol, IDisposable
                     throw new MeterProtocolException("Не удалось записать значение ограничителя максимальной температуры", errorCode);
 
                 errorCode = NativeInterface.MercuryWriteDurationLimiters(_contextIndex,
-                    minDurationAfterRise, minDurationAfterFall,
-                    physLink, (byte) limiterParams.MinDurationAfterFall, minDurationForCover);
+                    minDurationVoltage, minDurationElectromagnetic,
+                    minDurationCurrent, (byte) limiterParams.MinDurationAfterFall, minDurationForCover);
                 if (errorCode != 0)
                     throw new MeterProtocolException("Не удалось записать значения времени контроля ограничителей", errorCode);
                 break;
             
             case LimiterType.OpenCover:
                 errorCode = NativeInterface.MercuryWriteDurationLimiters(_contextIndex,
-                    minDurationAfterRise, minDurationAfterFall,
-                    physLink, minDurationTemperature, (byte) limiterParams.MinDurationAfterFall);
+                    minDurationVoltage, minDurationElectromagnetic,
+                    minDurationCurrent, minDurationTemperature, (byte) limiterParams.MinDurationAfterFall);
                 if (errorCode != 0)
                     throw new MeterProtocolException("Не удалось записать значения времени контроля ограничителей", errorCode);
                 break;
@@ -1059,7 +1059,7 @@ public class Mercury : IMeterProtocol, IDisposable
             
             case LimiterType.MaxCurrent:
                 errorCode = NativeInterface.MercuryWriteDurationLimiters(_contextIndex,
-                    minDurationAfterRise, minDurationAfterFall,
+                    minDurationVoltage, minDurationElectromagnetic,
                     (byte) limiterParams.MinDurationAfterFall, minDurationTemperature, minDurationForCover);
                 if (errorCode != 0)
                     throw new MeterProtocolException("Не удалось записать значения времени контроля ограничителей", errorCode);
@@ -1067,8 +1067,8 @@ public class Mercury : IMeterProtocol, IDisposable
             
             case LimiterType.MaxVoltage:
                 errorCode = NativeInterface.MercuryWriteDurationLimiters(_contextIndex,
-                    (ushort) limiterParams.MinDurationAfterFall, minDurationAfterFall,
-                    physLink, minDurationTemperature, minDurationForCover);
+                    (ushort) limiterParams.MinDurationAfterFall, minDurationElectromagnetic,
+                    minDurationCurrent, minDurationTemperature, minDurationForCover);
                 if (errorCode != 0)
                     throw new MeterProtocolException("Не удалось записать значения времени контроля ограничителей", errorCode);
                 break;
