@@ -54,10 +54,6 @@ public static class MeterFactory
             // native side stay in the returned string.
             return (meterAddress, Encoding.ASCII.GetString(meterSerialBytes));
         }
-        catch
-        {
-            throw;
-        }
         finally
         {
             Marshal.FreeHGlobal(meterSerialPtr);
@@ -96,10 +92,6 @@ public static class MeterFactory
                 numberAndVersionBytes[i] = Marshal.ReadByte(numberAndVersionPtr, i);
 
             return Encoding.ASCII.GetString(numberAndVersionBytes);
-        }
-        catch
-        {
-            throw;
         }
         finally
         {

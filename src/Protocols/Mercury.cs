@@ -84,7 +84,7 @@ public class Mercury : IMeterProtocol, IDisposable
             if (errorCode != 0)
                 throw new MeterProtocolException("Не удалось прочитать расчетный день с ПУ", errorCode);
             
-            return (byte) value;
+            return value;
         }
         set
         {
@@ -627,7 +627,7 @@ public class Mercury : IMeterProtocol, IDisposable
 
         // Integer division truncates to whole minutes. Example: 90 s gives 1 minute, and anything
         // under 60 s gives 0.
-        var minutes = (uint) (seconds / 60);
+        var minutes = seconds / 60;
         var errorCode = method(_contextIndex, minutes, false);
         if (errorCode != 0)
             throw new MeterProtocolException($"Не удалось записать период интегрирования {profileText} в ПУ", errorCode);
@@ -647,7 +647,7 @@ public class Mercury : IMeterProtocol, IDisposable
             default: throw new MeterProtocolException("Неизвестный профиль");
         }
 
-        var minutes = (uint) (periodSeconds / 60);
+        var minutes = periodSeconds / 60;
         var errorCode = method(_contextIndex, minutes, false);
         if (errorCode != 0)
             throw new MeterProtocolException($"Не удалось инициализировать {profileText} на ПУ", errorCode);
@@ -719,7 +719,7 @@ public class Mercury : IMeterProtocol, IDisposable
             default: throw new MeterProtocolException("Неизвестный профиль");
         }
 
-        var minutes = (uint) (periodSeconds / 60);
+        var minutes = periodSeconds / 60;
         // true passes clearMemory, unlike InitializeProfile and SetEnergyProfilePeriod, which pass
         // false with the same minutes conversion.
         var errorCode = method(_contextIndex, minutes, true);
@@ -872,7 +872,7 @@ public class Mercury : IMeterProtocol, IDisposable
                 var tariff = (uint) limiter - 3;
                 uint energyLimit = 0;
 
-                errorCode = NativeInterface.MercuryReadValueLimitEnergy(_contextIndex, (uint) tariff, ref energyLimit);
+                errorCode = NativeInterface.MercuryReadValueLimitEnergy(_contextIndex, tariff, ref energyLimit);
                 if (errorCode != 0)
                     throw new MeterProtocolException(
                         $"Не удалось прочитать значение ограничителя энергии по тарифу {tariff}", errorCode);
