@@ -35,7 +35,7 @@ public static class MeterFactory
         if (_contextIndices[meterSettings.ContextIndex]) CloseSerialChannelContext(meterSettings.ContextIndex);
         InitSerialChannelContext(meterSettings.ContextIndex, serialPortName);
 
-        var meterNumber = 0;
+        var found = 0;
         byte meterAddress = 0x00;
         Span<byte> meterSerialBytes = stackalloc byte[8];
         // The native call writes the serial into unmanaged memory; eight bytes are allocated to
@@ -44,7 +44,7 @@ public static class MeterFactory
 
         try
         {
-            var result = NativeInterface.DetectMeter(meterSettings.ContextIndex, ref meterNumber, ref meterAddress,
+            var result = NativeInterface.DetectMeter(meterSettings.ContextIndex, ref found, ref meterAddress,
                 meterSerialPtr);
             if (result != 0x00) throw new MeterProtocolException("Не удалось определить адрес и серийный номер ПУ", result);
 
@@ -145,8 +145,8 @@ public static class MeterFactory
         // the length buffer is released here.
         Marshal.FreeHGlobal(numberAndVersionLengthPtr);
 
-        var meterNumber = 0;
-        result = NativeInterface.DetectMeter(meterSettings.ContextIndex, ref meterNumber, ref meterAddress,
+        var found = 0;
+        result = NativeInterface.DetectMeter(meterSettings.ContextIndex, ref found, ref meterAddress,
             meterSerialOrNumberAndVersionPtr);
         if (result != 0x00)
         {

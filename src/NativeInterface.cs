@@ -78,7 +78,7 @@ internal static class NativeInterface
     /// timeouts are in milliseconds and the password is marshalled like the port name.
     /// </summary>
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint SpodesCreate(UInt32 index, UInt16 addr, Int32 readTimeotMSec, Int32 frameTimeoutMSec, UInt32 baudRate, string password);
+    public static extern uint SpodesCreate(UInt32 index, UInt16 addr, Int32 readTimeoutMSec, Int32 frameTimeoutMSec, UInt32 baudRate, string password);
 
     /// <summary>
     /// Destroys the protocol object on this index, not the channel; CloseSerialChannelContext is a
@@ -91,11 +91,11 @@ internal static class NativeInterface
     public static extern uint SpodesReadSerialNumber(UInt32 index, IntPtr serialNumber, Int32 serialSize);
 
     /// <summary>
-    /// The buffer size is passed as an int and the number of bytes written comes back in readed, so
-    /// the caller should read only that many bytes from the buffer, not the whole size.
+    /// The buffer size is passed as an int and the number of bytes written comes back in bytesRead,
+    /// so the caller should read only that many bytes from the buffer, not the whole size.
     /// </summary>
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint SpodesReadLogicalName(UInt32 index, IntPtr serial, int size, ref uint readed);
+    public static extern uint SpodesReadLogicalName(UInt32 index, IntPtr logicalName, int size, ref uint bytesRead);
 
     /// <summary>
     /// Two separate buffers each have their own size argument, and each size must describe the
@@ -162,7 +162,7 @@ internal static class NativeInterface
     /// the managed argument must match each declaration.
     /// </summary>
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint SpodesReadMeterType(UInt32 index, IntPtr pDeviceCode, UInt32 pDeviceCodeSize);
+    public static extern uint SpodesReadMeterType(UInt32 index, IntPtr deviceCode, UInt32 deviceCodeSize);
 
     /// <summary>
     /// The same five-argument shape is declared for MercurySetTransparentMode; the duration is a
@@ -675,7 +675,7 @@ internal static class NativeInterface
     public static extern uint MercuryWriteLimiterParam1(UInt32 index, byte modeRise, byte modeFall);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint MercuryReadLinkNumber(UInt32 index, ref byte linknumber);
+    public static extern uint MercuryReadLinkNumber(UInt32 index, ref byte linkNumber);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
     public static extern uint MercuryChangeProtocol(UInt32 index, Int32 uartType, Int32 protocolType);
@@ -688,19 +688,19 @@ internal static class NativeInterface
     public static extern uint MercuryReadSerial(UInt32 index, IntPtr serial, Int32 size, IntPtr pDateTime);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint MercuryReadDeviceCode(UInt32 index, IntPtr pDeviceCode, UInt32 pDeviceCodeSize);
+    public static extern uint MercuryReadDeviceCode(UInt32 index, IntPtr deviceCode, UInt32 deviceCodeSize);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint MercuryReadVersion(UInt32 index, ref byte i1, ref byte i2, ref byte i3, ref byte v1, ref byte v2);
+    public static extern uint MercuryReadVersion(UInt32 index, ref byte versionPatch, ref byte versionMinor, ref byte versionMajor, ref byte buildMinor, ref byte buildMajor);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
     public static extern uint MercuryReadVariant(UInt32 index, ref byte variant);
 
     /// <summary>
-    /// The parameter is named variant but returns a bool that the native side fills.
+    /// The native side fills singlePhase with true for a single-phase meter.
     /// </summary>
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
-    public static extern uint MercuryReadPhaseNumber(UInt32 index, ref bool variant);
+    public static extern uint MercuryReadPhaseNumber(UInt32 index, ref bool singlePhase);
 
     [DllImport(DLL, CallingConvention = CallingConvention.Cdecl)]
     public static extern uint MercuryFullReset(UInt32 index);
