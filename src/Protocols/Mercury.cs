@@ -413,7 +413,7 @@ public class Mercury : IMeterProtocol, IDisposable
         var structSize = Marshal.SizeOf(typeof(EnergySharedValueParams));
         // Room for 50 entries. The loop trusts count from the library to stay within that.
         var pointer = Marshal.AllocHGlobal(structSize * 50);
-        var count = (uint) 0;
+        var count = 0u;
         byte needAnotherRead = 0;
         
         var errorCode = NativeInterface.MercuryReadEnergy(_contextIndex, TotalEnergyArray.Current, false, 0, ref needAnotherRead, pointer, 50, ref count);
@@ -456,7 +456,7 @@ public class Mercury : IMeterProtocol, IDisposable
         var structSize = Marshal.SizeOf(typeof(EnergySharedValueParams));
         // Room for 68 entries, and count is again taken as reported.
         var pointer = Marshal.AllocHGlobal(structSize * 68);
-        var count = (uint) 0;
+        var count = 0u;
         
         var errorCode = NativeInterface.MercuryReadInstants(_contextIndex, pointer, 68, ref count);
         if (errorCode != 0)
@@ -523,7 +523,7 @@ public class Mercury : IMeterProtocol, IDisposable
                 // not interrupted.
                 if (token.IsCancellationRequested) break;
 
-                var count = (uint) 0;
+                var count = 0u;
                 var values = new List<EnergySharedProfileRecord>((int) profilePointsCount);
                 
                 // One chunk covers 50 periods, matching the 50-record buffer allocated above. Example:
